@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+
+namespace 文書追跡管理サービス
+{
+    class ShortPathList
+    {       //共通パラメータファイルから、フォルダ一覧を作る
+        static ShortPathList instance;
+
+        readonly string commonFolder = Properties.Settings.Default.commonparameterの場所;
+        List<string> list = new List<string>();               //   共通パラメータの場所を指定するときには、指定先/box/app　となる。
+
+        ShortPathList()
+        {
+            instance = this;
+            using (DataSet ds = new DataSet())
+            {
+                string sa = commonFolder == @"" ? System.AppDomain.CurrentDomain.BaseDirectory : commonFolder;
+                ds.ReadXml(Path.Combine(sa, @"CommonParameter.xml"));
+                for (int i = 0; i < ds.Tables["追跡対象"].Rows.Count; i++)
+                {
+                    list.Add(ds.Tables["追跡対象"].Rows[i].ItemArray[1].ToString());
+                }
+            }
+        }
+
+        public static ShortPathList createInstance()
+        {
+            if (instance != null)
+                return instance;
+            else
+            {
+                ShortPathList w1 = new ShortPathList();
+                return w1;
+            }
+
+        }
+
+        public string toShortPath(string longPath)
+        {
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (longPath.Contains(list[i]))     //元データの、距離が短くなる
+                    return list[i].ToUpper();
+            }
+            return "";
+        }
+    }
+
+}
