@@ -242,6 +242,7 @@ namespace 文書追跡管理サービス
                         更新cnt = 0;
                     }
                 }
+                if (更新cnt > 0) saveTable();       //停止時は、WaitOneから抜けたまま終わるので、ここで保存する
                 log("process thread finished.");
             }
             catch (Exception e1) { errorcall(e1); }
@@ -618,11 +619,11 @@ namespace 文書追跡管理サービス
                 w.WriteLine("log file switched");
                 w.Dispose();
                 stm.Dispose();
-                stm = new FileStream(ログフォルダ + @"\messageLog" + DateTime.Today.Year.ToString() + DateTime.Today.Month.ToString("00") + ".TXT", FileMode.Append);      //ファイル名に日付を付けて、通常のログ
+                stm = new FileStream(Path.Combine(ログフォルダ, @"messageLog" + DateTime.Today.Year.ToString() + DateTime.Today.Month.ToString("00") + ".TXT"), FileMode.Append);      //ファイル名に日付を付けて、通常のログ
                 w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
                 w.WriteLine(editstring, editvalue);
-                File.Delete(ログフォルダ + @"\messageLog" + DateTime.Today.AddMonths(-1 * ログ保存月数).Year.ToString() + DateTime.Today.AddMonths(-1 * ログ保存月数).Month.ToString("00") + ".TXT");
-                File.Delete(ログフォルダ + @"\messageLog000000.TXT");
+                File.Delete(Path.Combine(ログフォルダ, @"messageLog" + DateTime.Today.AddMonths(-1 * ログ保存月数).Year.ToString() + DateTime.Today.AddMonths(-1 * ログ保存月数).Month.ToString("00") + ".TXT"));
+                File.Delete(Path.Combine(ログフォルダ, @"messageLog000000.TXT"));
             }
 
 

@@ -32,5 +32,42 @@ namespace 文書追跡管理サービス.Tests
             s.端末.送信("tanaka", "COMND", "help");
             Assert.Equal(" stat, terminate, abort, connect, disconnect, list, listkey, count, save, help, deldocumentinfo ff|nn, logincount, loginname, flush, version, purge", s.端末.受信("purge").Last());
         }
+
+        [Fact]
+        public void J12_停止すると未保存の更新を保存してログを閉じる()
+        {
+            s.開始();
+            s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
+            s.端末.送信("tanaka", "COMND", "save");
+            s.端末.受信("saved. entry count was 1.");
+            s.端末.送信("tanaka", "CLIENT", "deldocumentinfo|f1|n1");
+            s.端末.受信("deleted");
+            s.停止();
+            Assert.DoesNotContain("f1|n1", File.ReadAllText(s.保存ファイル));
+            Assert.Contains("server program finished", ログ(s.フォルダ));
+        }
+
+        [Fact]
+        public void J13_ログはログの場所の月別ファイルに書き_保存月数前の月を消す()
+        {
+            string ログの場所 = Path.Combine(s.フォルダ, "ログ");
+            string 古いログ = Path.Combine(ログの場所, "messageLog" + DateTime.Today.AddMonths(-3).ToString("yyyyMM") + ".TXT");
+            Directory.CreateDirectory(ログの場所);
+            File.WriteAllText(古いログ, "");
+            s.設定["ログの場所"] = ログの場所;
+            s.設定["ログ保存月数"] = "3";
+            s.開始();
+            s.停止();
+            Assert.Contains("文書追跡管理サービス version", ログ(ログの場所));
+            Assert.False(File.Exists(古いログ));
+            Assert.Equal(new[] { Path.Combine(ログの場所, "messageLog" + DateTime.Today.ToString("yyyyMM") + ".TXT") }, Directory.GetFiles(ログの場所));
+        }
+
+        static string ログ(string フォルダ)
+        {
+            using (FileStream stream = new FileStream(Path.Combine(フォルダ, "messageLog" + DateTime.Today.ToString("yyyyMM") + ".TXT"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream, Encoding.GetEncoding("Shift-Jis")))
+                return reader.ReadToEnd();
+        }
     }
 }
