@@ -16,7 +16,6 @@ namespace 文書追跡管理サービス
 
         ShortPathList()
         {
-            instance = this;
             using (DataSet ds = new DataSet())
             {
                 string sa = commonFolder == @"" ? System.AppDomain.CurrentDomain.BaseDirectory : commonFolder;
@@ -26,6 +25,7 @@ namespace 文書追跡管理サービス
                     list.Add(ds.Tables["追跡対象"].Rows[i].ItemArray[1].ToString());
                 }
             }
+            instance = this;
         }
 
         public static ShortPathList createInstance()

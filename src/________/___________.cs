@@ -282,7 +282,7 @@ namespace 文書追跡管理サービス
                     foreach (string key in logined.Keys)
                     {
                         string title = key;
-                        log(title + " " + logined[title]);
+                        log("{0}", title + " " + logined[title]);
                     }
                     log("logined count are now {0}.", logined.Count);
                     break;
@@ -304,6 +304,7 @@ namespace 文書追跡管理サービス
                         {
                             Dic[key] = deSplit(phrases, "|");
                         }
+                        更新cnt++;
 
                     }
                     else
@@ -327,6 +328,7 @@ namespace 文書追跡管理サービス
                         else
                         {
                             Dic.Add(title, quetext);
+                            更新cnt++;
                         }
                     }
                     break;
@@ -347,7 +349,7 @@ namespace 文書追跡管理サービス
                             }
                             else
                             {
-                                log(senttext);
+                                log("{0}", senttext);
                             }
                             break;
                         }
@@ -394,7 +396,7 @@ namespace 文書追跡管理サービス
                                 }
                                 catch (ArgumentException)
                                 {
-                                    log("duplicate key = " + title.Split('|')[0] + @"|" + phrases[8]);
+                                    log("duplicate key = {0}", title.Split('|')[0] + @"|" + phrases[8]);
                                 }
                                 更新cnt++;
                                 log("changed");

@@ -64,11 +64,11 @@ namespace 文書追跡管理サービス.Tests
         public void J3_照会は記録し_文書名での照会は送信元へ返す()
         {
             s.開始();
-            s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1", "12/01 10:00:00");
+            s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|{要確認}|doc1", "12/01 10:00:00");
             s.端末.送信("suzuki", "CLIENT", "getdocumentinfo|f1|n1");
-            Assert.Equal(自分 + "12/01 10:00:00|tanaka|CLIENT|1.0|putdocumentinfo|f1|n1|info|cmt|doc1", s.端末.受信("|doc1").Last());
+            Assert.Equal(自分 + "12/01 10:00:00|tanaka|CLIENT|1.0|putdocumentinfo|f1|n1|info|{要確認}|doc1", s.端末.受信("|doc1").Last());
             s.端末.送信("suzuki", "CLIENT", "getdocumentname|doc1");
-            Assert.Equal("12/01 10:00:00|tanaka|CLIENT|1.0|putdocumentinfo|f1|n1|info|cmt|doc1", s.端末.受信("|doc1").Last());
+            Assert.Equal("12/01 10:00:00|tanaka|CLIENT|1.0|putdocumentinfo|f1|n1|info|{要確認}|doc1", s.端末.受信("|doc1").Last());
         }
 
         [Fact]
@@ -100,6 +100,9 @@ namespace 文書追跡管理サービス.Tests
             Assert.Equal(new[] { "f1|n2", "", " 1 keys listing end" }, s.端末.受信(" keys listing end"));
             s.端末.送信("tanaka", "CLIENT", "chgdocumentname|f9|n9|n10");
             s.端末.受信("not changed");
+            s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|{n3}|info|cmt|doc3");
+            s.端末.送信("tanaka", "CLIENT", "chgdocumentname|f1|n2|{n3}");
+            Assert.Equal(new[] { "duplicate key = f1|{n3}", "changed" }, s.端末.受信("changed"));
         }
 
         [Fact]
@@ -146,12 +149,12 @@ namespace 文書追跡管理サービス.Tests
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putLog|start");
-            s.端末.送信("suzuki", "CLIENT", "putLog|start", "12/01 10:00:00");
+            s.端末.送信("suzuki{営業}", "CLIENT", "putLog|start", "12/01 10:00:00");
             s.端末.送信("tanaka", "COMND", "logincount");
             s.端末.受信("logined count are now 2.");
             s.端末.送信("tanaka", "CLIENT", "putLog|fin");
             s.端末.送信("tanaka", "COMND", "loginname");
-            Assert.Equal(new[] { "CLIENT suzuki 12/01 10:00:00 1.0", "logined count are now 1." }, s.端末.受信("logined count are now 1."));
+            Assert.Equal(new[] { "CLIENT suzuki{営業} 12/01 10:00:00 1.0", "logined count are now 1." }, s.端末.受信("logined count are now 1."));
         }
 
         [Fact]
@@ -178,20 +181,21 @@ namespace 文書追跡管理サービス.Tests
         {
             s.設定["保存までの受信数"] = "2";
             s.開始();
+            s.端末.送信("watcher", "WATCH", @"putdocumentinfo|\\srv\box\app\f1|n1|info|cmt|doc1");
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info0|cmt|doc1");
-            for (int i = 1; i <= 3; i++)
-                s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info" + i + "|cmt|doc1");
-            s.端末.受信("saved. entry count was 1.");
-            Assert.Contains("info3", File.ReadAllText(s.保存ファイル));
+            s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info1|cmt|doc1");
+            s.端末.受信("saved. entry count was 2.");
+            Assert.Contains("info1", File.ReadAllText(s.保存ファイル));
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f2|old|info|cmt|doc2", DateTime.Today.AddDays(-40).ToString("MM/dd HH:mm:ss"));
             s.端末.送信("tanaka", "COMND", "save");
-            s.端末.受信("saved. entry count was 2.");
+            s.端末.受信("saved. entry count was 3.");
             s.停止();
             s.開始();
             s.端末.送信("tanaka", "COMND", "list");
             var lines = s.端末.受信(" entries listing end");
-            Assert.Equal(" 1 entries listing end", lines.Last());
-            Assert.EndsWith("|f1|n1|info3|cmt|doc1", lines.First());
+            Assert.Equal(" 2 entries listing end", lines.Last());
+            Assert.Contains(lines, l => l.EndsWith(@"|WATCH|1.0|putdocumentinfo|BOX\APP|n1|info|cmt|doc1"));
+            Assert.Contains(lines, l => l.EndsWith("|f1|n1|info1|cmt|doc1"));
         }
 
         [Fact]
