@@ -34,8 +34,7 @@ namespace 文書追跡管理サービス
                 return instance;
             else
             {
-                ShortPathList w1 = new ShortPathList();
-                return w1;
+                return new ShortPathList();
             }
 
         }

@@ -84,8 +84,7 @@ namespace 文書追跡管理サービス
             w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
             savedtable = Path.Combine(保存先2, @"SavedRcvData.xml");
 
-            System.Reflection.AssemblyName name = System.Reflection.Assembly.GetExecutingAssembly().GetName();
-            version = name.Version.ToString();
+            version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             log("{0}文書追跡管理サービス version {1} {2}", System.Environment.NewLine, version, System.DateTime.Now);
             log("port number {0} Using.", 受信ポート);
@@ -102,7 +101,7 @@ namespace 文書追跡管理サービス
             setSaveTimer();
             List<string> m_to = new List<string>();
             m_to.Add(開始通知アドレス);
-            メール.send(m_to, @"文書追跡管理サービス開始", @"" + System.Environment.NewLine);
+            メール.send(m_to, @"文書追跡管理サービス開始", System.Environment.NewLine);
             w.Flush();
         }
 
@@ -199,7 +198,7 @@ namespace 文書追跡管理サービス
                 if (ds.Tables.Count > 0)
                 {
                     log("entry count in load file is {0}.", ds.Tables[0].Rows.Count);
-                    log("purge count is {0}.", 期限超過分削除inDS().ToString());
+                    log("purge count is {0}.", 期限超過分削除inDS());
                     datasetToDic();
                     log("dictionary set count was {0}.", Dic.Count);
                 }
@@ -279,9 +278,8 @@ namespace 文書追跡管理サービス
                         log("no logined now");
                         break;
                     }
-                    foreach (string key in logined.Keys)
+                    foreach (string title in logined.Keys)
                     {
-                        string title = key;
                         log("{0}", title + " " + logined[title]);
                     }
                     log("logined count are now {0}.", logined.Count);
@@ -333,9 +331,8 @@ namespace 文書追跡管理サービス
                     }
                     break;
                 case "getdocumentinfo":
-                    foreach (string key in Dic.Keys)
+                    foreach (string title in Dic.Keys)
                     {
-                        string title = key;
                         if (phrases[6] == title.Split('|')[0] || phrases[6].StartsWith(title.Split('|')[0] + @"\") || phrases[7] == title.Split('|')[1])
                         {
                             string senttext = Dic[title];
@@ -364,7 +361,7 @@ namespace 文書追跡管理サービス
                         {
                             if (Dic[key].Split('|')[2] == phrases[2] || phrases[3] == "COMND")   //運用担当名と一致するか、COMNDからの場合は削除する
                             {
-                                Dic.Remove(phrases[6] + "|" + phrases[7]);
+                                Dic.Remove(key);
                                 log("deleted");
                                 更新cnt++;
                             }
@@ -382,9 +379,8 @@ namespace 文書追跡管理サービス
                 case "chgdocumentname":
                     {
                         bool changeflg = false;
-                        foreach (string key in Dic.Keys)
+                        foreach (string title in Dic.Keys)
                         {
-                            string title = key;
                             if (phrases[6] == title.Split('|')[0] || phrases[6].StartsWith(title.Split('|')[0] + @"\") || phrases[7] == title.Split('|')[1])
                             {
                                 changeflg = true;
@@ -409,9 +405,8 @@ namespace 文書追跡管理サービス
                     break;
                 case "getdocumentname":
                     {
-                        foreach (string phrase in Dic.Values)
+                        foreach (string senttext in Dic.Values)
                         {
-                            string senttext = phrase;
                             if (senttext.Split('|').Length > 10 && senttext.Split('|')[10] != "" && phrases[6] == senttext.Split('|')[10])   //文書名が一致する場合
                             {
                                 udpsend(phrases[0], senttext.Substring(senttext.IndexOf("|") + 1));
@@ -423,18 +418,15 @@ namespace 文書追跡管理サービス
                 case "replacecomment":
                     {
                         bool changeflg = false;
-                        foreach (string key in Dic.Keys)
+                        foreach (string title in Dic.Keys)
                         {
-                            string title = key;
                             if (phrases[6] == title.Split('|')[0] || phrases[6].StartsWith(title.Split('|')[0] + @"\") || phrases[7] == title.Split('|')[1])
                             {
                                 changeflg = true;
-                                string org = Dic[title];
-                                string[] phr = org.Split('|');
+                                string[] phr = Dic[title].Split('|');
                                 phr[8] = phrases[8];    //命令への提供情報
                                 phr[9] = phrases[9];    //暫定コメント
-                                string datastr = String.Join("|", phr);
-                                Dic[title] = datastr;
+                                Dic[title] = String.Join("|", phr);
                                 更新cnt++;
                                 log("comment changed");
                                 break;
@@ -457,18 +449,16 @@ namespace 文書追跡管理サービス
                     log("{0} {1} aborted", System.DateTime.Now.ToString("MM/dd HH:mm:ss"), hostname);
                     throw new Exception("abort");
                 case "list":
-                    foreach (string key in Dic.Values)
+                    foreach (string value in Dic.Values)
                     {
-                        string title = key;
-                        log("{0}", title);
+                        log("{0}", value);
                     }
                     log("");
                     log(" {0} entries listing end", Dic.Count);
                     break;
                 case "listkey":
-                    foreach (string key in Dic.Keys)
+                    foreach (string title in Dic.Keys)
                     {
-                        string title = key;
                         log("{0}", title);
                     }
                     log("");
@@ -494,7 +484,7 @@ namespace 文書追跡管理サービス
                     break;
                 case "purge":
                     dicToDS();
-                    log("purge count is {0}.", 期限超過分削除inDS().ToString());
+                    log("purge count is {0}.", 期限超過分削除inDS());
                     datasetToDic();
                     log("dictionary entry count is {0}.", Dic.Count);
                     break;
@@ -597,7 +587,7 @@ namespace 文書追跡管理サービス
             {
                 Byte[] data = Encoding.UTF8.GetBytes(String.Join("|", text));
                 UDP.Send(data, data.Length, IPaddressAndPort.Split('+')[0], int.Parse(IPaddressAndPort.Split('+')[1]));
-                log("←{0}←{1}".ToString(), IPaddressAndPort, String.Join("|", text));
+                log("←{0}←{1}", IPaddressAndPort, String.Join("|", text));
             }
             catch (Exception e)
             {
@@ -658,7 +648,6 @@ namespace 文書追跡管理サービス
                 log("table saved before error fin.");
             }
             List<string> m_to = new List<string>();
-            m_to.Clear();
             m_to.Add(障害通知アドレス);
             メール.send(m_to, @"文書追跡管理サーバー障害発生！！！！！！！", String.Format("{0}{2}{2}{1}", ex.Message, ex.StackTrace, Environment.NewLine));
             log("　{0}{2}{1}{2}　上記エラーが発生したためメールしました。", ex.Message, ex.StackTrace, Environment.NewLine);
