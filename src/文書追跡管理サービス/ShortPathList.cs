@@ -18,8 +18,8 @@ namespace 文書追跡管理サービス
         {
             using (DataSet ds = new DataSet())
             {
-                string sa = commonFolder == @"" ? System.AppDomain.CurrentDomain.BaseDirectory : commonFolder;
-                ds.ReadXml(Path.Combine(sa, @"CommonParameter.xml"));
+                string 場所 = commonFolder == @"" ? System.AppDomain.CurrentDomain.BaseDirectory : commonFolder;
+                ds.ReadXml(Path.Combine(場所, @"CommonParameter.xml"));
                 for (int i = 0; i < ds.Tables["追跡対象"].Rows.Count; i++)
                 {
                     list.Add(ds.Tables["追跡対象"].Rows[i].ItemArray[1].ToString());

@@ -58,7 +58,7 @@ namespace 文書追跡管理サービス
         Timer PurgeTimer;
         bool connected = false;
         string myEndPoint;
-        ShortPathList sht;
+        ShortPathList shortPathList;
 
         string quetext;
         string connectedRemotePoint;
@@ -75,20 +75,20 @@ namespace 文書追跡管理サービス
         {
 
             string 保存先 = ログの場所 == "" ? System.AppDomain.CurrentDomain.BaseDirectory : ログの場所;
-            string 保存先2 = 保存パラメータの場所 == "" ? System.AppDomain.CurrentDomain.BaseDirectory : 保存パラメータの場所;
+            string パラメータ保存先 = 保存パラメータの場所 == "" ? System.AppDomain.CurrentDomain.BaseDirectory : 保存パラメータの場所;
 
             if (保存先.EndsWith(@"\")) 保存先 = 保存先.Remove(保存先.Length - 1);
-            if (保存先2.EndsWith(@"\")) 保存先2 = 保存先2.Remove(保存先2.Length - 1);
+            if (パラメータ保存先.EndsWith(@"\")) パラメータ保存先 = パラメータ保存先.Remove(パラメータ保存先.Length - 1);
 
             stm = new FileStream(Path.Combine(保存先, @"messageLog000000.TXT"), FileMode.Append);
             w = new StreamWriter(stm, Encoding.GetEncoding("Shift-Jis"));
-            savedtable = Path.Combine(保存先2, @"SavedRcvData.xml");
+            savedtable = Path.Combine(パラメータ保存先, @"SavedRcvData.xml");
 
             version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             log("{0}文書追跡管理サービス version {1} {2}", System.Environment.NewLine, version, System.DateTime.Now);
             log("port number {0} Using.", 受信ポート);
-            procedurethread = new Thread(process1);
+            procedurethread = new Thread(process);
             log("process thread is now start..");
             procedurethread.Start();
             myEndPoint = "localhost+" + 受信ポート.ToString();
@@ -188,10 +188,10 @@ namespace 文書追跡管理サービス
             catch (Exception e1) { errorcall(e1); }
         }
 
-        private void process1()
+        private void process()
         {
             log("process thread started.");
-            sht = ShortPathList.createInstance();
+            shortPathList = ShortPathList.createInstance();
             if (File.Exists(savedtable))
             {
                 ds.ReadXml(savedtable);
@@ -287,7 +287,7 @@ namespace 文書追跡管理サービス
                 case "putdocumentinfo":
                     if (phrases[3] == "WATCH")
                     {
-                        phrases[6] = sht.toShortPath(phrases[6]);
+                        phrases[6] = shortPathList.toShortPath(phrases[6]);
                         if (phrases[6] == "")
                         {
                             log("該当の短パスなし");
@@ -543,28 +543,28 @@ namespace 文書追跡管理サービス
             {
                 string value = rows[i]["value"].ToString();
                 // データを読み取る
-                string ss0 = value.Split('|')[1];
-                string ss1 = ss0.Remove(5);
+                string 時刻 = value.Split('|')[1];
+                string 月日 = 時刻.Remove(5);
                 //月を取り出しておく
-                string ss2 = ss1.Remove(2);
-                string edate0 = DateTime.Today.Year.ToString();
-                string edate1 = (DateTime.Today.Year - 1).ToString();
-                string edate2;
+                string 月 = 月日.Remove(2);
+                string 今年 = DateTime.Today.Year.ToString();
+                string 昨年 = (DateTime.Today.Year - 1).ToString();
+                string 年月日;
                 //年付きの文字を作る。
                 //もし、取り出した月が先なら、過去に持って行く処理を入れる。
-                if (Int16.Parse(ss2) > DateTime.Today.Month)
+                if (Int16.Parse(月) > DateTime.Today.Month)
                 {
-                    edate2 = edate1 + "/" + ss1;
+                    年月日 = 昨年 + "/" + 月日;
                 }
                 else
                 {
-                    edate2 = edate0 + "/" + ss1;
+                    年月日 = 今年 + "/" + 月日;
                 }
 
-                TimeSpan sa = TimeSpan.FromDays(Int32.Parse(保存日数));
+                TimeSpan 保存期間 = TimeSpan.FromDays(Int32.Parse(保存日数));
 
-                DateTime jikan = DateTime.Parse(edate2);
-                if (DateTime.Today > (jikan + sa))
+                DateTime jikan = DateTime.Parse(年月日);
+                if (DateTime.Today > (jikan + 保存期間))
                 {
                     rows[i].Delete();
                     deletedcount++;
