@@ -25,7 +25,7 @@ namespace 文書追跡管理サービス.Tests
         string 自分 => "127.0.0.1+" + s.端末.ポート + "|";
 
         [Fact]
-        public void J1_起動すると開始メールを送り_受信ポートでコマンドを受ける()
+        public void 起動すると開始メールを送り_受信ポートでコマンドを受ける()
         {
             s.開始();
             Assert.Equal(1, smtp.件数(s.開始通知アドレス));
@@ -34,7 +34,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J2_登録は同じ担当者なら更新し_監視からは短パスで登録する()
+        public void 登録は同じ担当者なら更新し_監視からは短パスで登録する()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info1|cmt|doc1");
@@ -47,7 +47,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J2_他の担当者の登録はstatusofputを返し_追跡対象外の監視は登録しない()
+        public void 他の担当者の登録はstatusofputを返し_追跡対象外の監視は登録しない()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info1|cmt|doc1", "12/01 10:00:00");
@@ -61,7 +61,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J3_照会は記録し_文書名での照会は送信元へ返す()
+        public void 照会は記録し_文書名での照会は送信元へ返す()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|{要確認}|doc1", "12/01 10:00:00");
@@ -72,7 +72,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J3_監視からの照会は暫定監視ポートへ_ただし2224からは送信元へ返す()
+        public void 監視からの照会は暫定監視ポートへ_ただし2224からは送信元へ返す()
         {
             using (端末 監視 = new 端末(s.受信ポート))
             {
@@ -90,7 +90,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J4_文書名を変更する()
+        public void 文書名を変更する()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
@@ -106,7 +106,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J5_コメントを差し替える()
+        public void コメントを差し替える()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
@@ -119,7 +119,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J6_担当者が削除する()
+        public void 担当者が削除する()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
@@ -130,7 +130,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J6_引数不足は削除せず_他の担当者の分は残し_コマンドマネージャからは削除する()
+        public void 引数不足は削除せず_他の担当者の分は残し_コマンドマネージャからは削除する()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
@@ -145,7 +145,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J7_ログイン中の利用者を数え_名前を出す()
+        public void ログイン中の利用者を数え_名前を出す()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putLog|start");
@@ -158,7 +158,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J8_運用コマンドに答え_切断後は転送しない()
+        public void 運用コマンドに答え_切断後は転送しない()
         {
             s.開始();
             s.端末.送信("tanaka", "COMND", "stat");
@@ -177,7 +177,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J9_受信数を超えると保存し_次の開始で読み込み_期限超過分は除く()
+        public void 受信数を超えると保存し_次の開始で読み込み_期限超過分は除く()
         {
             s.設定["保存までの受信数"] = "2";
             s.開始();
@@ -199,7 +199,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J10_パージは保存日数を過ぎた分を除き_今月より先の月は昨年とみなす()
+        public void パージは保存日数を過ぎた分を除き_今月より先の月は昨年とみなす()
         {
             s.設定["保存日数"] = "60";
             s.開始("2026-03-15 12:00:00");
@@ -213,7 +213,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J11_abortは保存して障害メールを送り_プロセスを終える()
+        public void abortは保存して障害メールを送り_プロセスを終える()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info1|cmt|doc1");
@@ -225,7 +225,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J12_停止すると未保存の更新を保存してログを閉じる()
+        public void 停止すると未保存の更新を保存してログを閉じる()
         {
             s.開始();
             s.端末.送信("tanaka", "CLIENT", "putdocumentinfo|f1|n1|info|cmt|doc1");
@@ -239,7 +239,7 @@ namespace 文書追跡管理サービス.Tests
         }
 
         [Fact]
-        public void J13_ログはログの場所の月別ファイルに書き_保存月数前の月を消す()
+        public void ログはログの場所の月別ファイルに書き_保存月数前の月を消す()
         {
             string ログの場所 = Path.Combine(s.フォルダ, "ログ");
             string 古いログ = Path.Combine(ログの場所, "messageLog" + DateTime.Today.AddMonths(-3).ToString("yyyyMM") + ".TXT");
